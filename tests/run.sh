@@ -29,7 +29,7 @@ ini() {
 run() {
     local name=$1 want=$2 got
     shift 2
-    got=$(LD_LIBRARY_PATH=$PWD/stubs SETUPAPI_DEVICES=$tmp/devices.txt AUDIO_MUTE=${AUDIO_MUTE:-0} \
+    got=$(LD_LIBRARY_PATH=$PWD/stubs SETUPAPI_DEVICES=$tmp/devices.txt \
         xvfb-run -a mono "$tmp/$name/devcheck.exe" "$@" 2>&1 >/dev/null; echo "exit $?")
     got=$(grep -E '^(audio|setupapi|exit)' <<< "$got")
     if [ "$got" == "$want" ]; then
@@ -115,15 +115,8 @@ Type=5
 Check=0
 T
 run type 'exit 0' 1
-ini args <<'T'
-[dev0]
-Timing=2
-ID=USB\VID_1A86&PID_7523
-Type=0
-Check=0
-T
-run args 'exit 0'
-run args 'exit 0' 1 1
+run timing 'exit 0'
+run timing 'exit 0' 1 1
 
 echo "$pass passed, $fail failed"
 [ "$fail" -eq 0 ]

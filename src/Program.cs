@@ -147,7 +147,7 @@ namespace devcheck
             {
                 return;
             }
-            string vendorId = args[0];
+            string timing = args[0];
 
             StringBuilder sb = new StringBuilder(255);
             string keyStrDef = "null";
@@ -159,7 +159,7 @@ namespace devcheck
                 // A section is processed when its Timing value equals the argument or is "2"; a
                 // missing key reads back as "null" and is skipped unless the argument is literally
                 // "null".
-                if (vendorId != sb.ToString() && sb.ToString() != "2")
+                if (timing != sb.ToString() && sb.ToString() != "2")
                 {
                     continue;
                 }

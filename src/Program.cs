@@ -176,8 +176,8 @@ namespace devcheck
                 id = sb.ToString();
 
                 string prefix = "";
-                string devID = "";
-                string revID = "";
+                string vendorId = "";
+                string productId = "";
 
                 string[] values, values1;
                 try
@@ -190,10 +190,10 @@ namespace devcheck
 
                     values1 = values[1].Split('&');
 
-                    devID = values1[0].Substring(4, 4);
-                    revID = values1[1].Substring(4, 4);
+                    vendorId = values1[0].Substring(4, 4);
+                    productId = values1[1].Substring(4, 4);
 
-                    if (prefix == "" || devID == "" || revID == "")
+                    if (prefix == "" || vendorId == "" || productId == "")
                     {
                         continue;
                     }
@@ -228,7 +228,7 @@ namespace devcheck
                 }
                 if (needCheck)
                 {
-                    int status = GetStatus(guid, prefix,devID,revID);
+                    int status = GetStatus(guid, prefix,vendorId,productId);
                     // 99 means no matching device was enumerated, so a restart is only attempted
                     // for a device that was found and is not started.
                     if (status == DeviceRunning || status == 99)
@@ -250,9 +250,9 @@ namespace devcheck
                 // Disable then enable with a pause after each, giving the driver time to settle
                 // before the next transition. If SetDev throws here, the exception leaves Main and
                 // the mute state set above is not restored.
-                SetDev((uint)StateChangeAction.Disable, guid, prefix, devID, revID);
+                SetDev((uint)StateChangeAction.Disable, guid, prefix, vendorId, productId);
                 System.Threading.Thread.Sleep(3000);
-                SetDev((uint)StateChangeAction.Enable, guid, prefix, devID, revID);
+                SetDev((uint)StateChangeAction.Enable, guid, prefix, vendorId, productId);
                 System.Threading.Thread.Sleep(3000);
 
                 if (guid == USBGuid)
@@ -298,7 +298,7 @@ namespace devcheck
         /// 99 when enumeration ends with no match. A devnode whose status query fails is passed
         /// over and the search goes on.
         /// </summary>
-        private static int GetStatus(Guid devGuid,string id_1,string id_2, string id_3)
+        private static int GetStatus(Guid devGuid,string prefix,string vendorId, string productId)
         {
             IntPtr deviceInfoSet = IntPtr.Zero;
             int devStatus = DeviceRunning;
@@ -332,7 +332,7 @@ namespace devcheck
                         string id = GetStringPropertyForDevice(deviceInfoSet, deviceInfoData, 1u); // SPDRP_HARDWAREID
                         // Matching is by substring, so the first device whose ID holds all three
                         // fragments anywhere wins, even if another device shares them.
-                        if (id != null && id.Contains(id_1) && id.Contains(id_2) && id.Contains(id_3))
+                        if (id != null && id.Contains(prefix) && id.Contains(vendorId) && id.Contains(productId))
                         {
                             Int32 pulStatus = 0, pulProblemNumber = 0;
                             Int32 cr = CM_Get_DevNode_Status(ref pulStatus, ref pulProblemNumber, deviceInfoData.devInst, 0);
@@ -387,7 +387,7 @@ namespace devcheck
         /// and ID rules as GetStatus. Throws ApplicationException if no device matches or any setup
         /// call reports an error.
         /// </summary>
-        private static void SetDev(uint action, Guid devGuid, string id_1, string id_2, string id_3)
+        private static void SetDev(uint action, Guid devGuid, string prefix, string vendorId, string productId)
         {
             IntPtr deviceInfoSet = IntPtr.Zero;
             Guid EmptyGUID = Guid.Empty;
@@ -414,7 +414,7 @@ namespace devcheck
                     if (deviceInfoData.classGuid == devGuid)
                     {
                         string id = GetStringPropertyForDevice(deviceInfoSet, deviceInfoData, 1u); // SPDRP_HARDWAREID
-                        if (id != null && id.Contains(id_1) && id.Contains(id_2) && id.Contains(id_3))
+                        if (id != null && id.Contains(prefix) && id.Contains(vendorId) && id.Contains(productId))
                         {
                             SP_CLASSINSTALL_HEADER header = new SP_CLASSINSTALL_HEADER();
                             //initialise "header" structure

@@ -435,7 +435,6 @@ namespace devcheck
                             CheckError("SetupDiSetClassInstallParams", -1);
 
                             SetupDiChangeState(deviceInfoSet, ref deviceInfoData);
-                            Marshal.GetLastWin32Error();
                             CheckError("SetupDiChangeState", -1);
 
                             break;

@@ -228,7 +228,16 @@ namespace devcheck
                 }
                 if (needCheck)
                 {
-                    int status = GetStatus(guid, prefix,vendorId,productId);
+                    int status;
+                    try
+                    {
+                        status = GetStatus(guid, prefix,vendorId,productId);
+                    }
+                    catch (ApplicationException)
+                    {
+                        Environment.ExitCode = 1;
+                        continue;
+                    }
                     // 99 means no matching device was enumerated, so a restart is only attempted
                     // for a device that was found and is not started.
                     if (status == DeviceRunning || status == 99)
@@ -248,12 +257,19 @@ namespace devcheck
                 }
 
                 // Disable then enable with a pause after each, giving the driver time to settle
-                // before the next transition. If SetDev throws here, the exception leaves Main and
-                // the mute state set above is not restored.
-                SetDev((uint)StateChangeAction.Disable, guid, prefix, vendorId, productId);
-                System.Threading.Thread.Sleep(3000);
-                SetDev((uint)StateChangeAction.Enable, guid, prefix, vendorId, productId);
-                System.Threading.Thread.Sleep(3000);
+                // before the next transition. If SetDev throws, the mute state is still restored,
+                // the exit code is set to 1 and the next section is processed.
+                try
+                {
+                    SetDev((uint)StateChangeAction.Disable, guid, prefix, vendorId, productId);
+                    System.Threading.Thread.Sleep(3000);
+                    SetDev((uint)StateChangeAction.Enable, guid, prefix, vendorId, productId);
+                    System.Threading.Thread.Sleep(3000);
+                }
+                catch (ApplicationException)
+                {
+                    Environment.ExitCode = 1;
+                }
 
                 if (guid == USBGuid)
                 {
@@ -383,9 +399,10 @@ namespace devcheck
         }
 
         /// <summary>
-        /// Applies one state change (Enable or Disable) to the first device matching the same class
-        /// and ID rules as GetStatus. Throws ApplicationException if no device matches or any setup
-        /// call reports an error.
+        /// Applies one state change (Enable or Disable) to the first present device matching the
+        /// same class and ID rules as GetStatus, so a devnode left by an unplugged device is not
+        /// changed instead. Throws ApplicationException if no device matches or any setup call
+        /// reports an error.
         /// </summary>
         private static void SetDev(uint action, Guid devGuid, string prefix, string vendorId, string productId)
         {
@@ -395,7 +412,7 @@ namespace devcheck
             try
             {
                 //get the handle to all devices that match above parameters
-                deviceInfoSet = SetupDiGetClassDevsW(ref EmptyGUID, null, IntPtr.Zero, DIGCF_ALLCLASSES);
+                deviceInfoSet = SetupDiGetClassDevsW(ref EmptyGUID, null, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
                 CheckError("SetupDiGetClassDevs", -1);
 
                 //loop through devices
@@ -474,25 +491,25 @@ namespace devcheck
             IntPtr ptrBuf = IntPtr.Zero;
             try
             {
-                // 512 bytes holds 256 UTF-16 characters; the first call is made without resizing,
-                // so a longer property is not read in full here.
+                // 512 bytes holds 256 UTF-16 characters; the call is made without resizing, so a
+                // longer property fails with ERROR_INSUFFICIENT_BUFFER and CheckError throws.
                 uint bufsize = 512;
                 ptrBuf = Marshal.AllocHGlobal((int)bufsize);
 
                 // get the buffer data
                 uint requiredSize = 0;
                 SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out proptype, ptrBuf, bufsize, ref requiredSize);
-                // requiredSize is the size the property needs, so the copy assumes it fits inside
-                // the 512-byte buffer.
-                byte[] buffer = new byte[requiredSize];
-                Marshal.Copy(ptrBuf, buffer, 0, (int)requiredSize);
-
                 int lastErr = Marshal.GetLastWin32Error();
                 // ERROR_INVALID_DATA means the device has no such property, and callers treat null
                 // as "no match".
                 if (lastErr == ERROR_INVALID_DATA)
                     return null;   // property not there
                 CheckError("SetupDiGetDeviceProperty", lastErr);
+
+                // requiredSize is the size the property needs, which fits in the buffer once the
+                // call has succeeded.
+                byte[] buffer = new byte[requiredSize];
+                Marshal.Copy(ptrBuf, buffer, 0, (int)requiredSize);
 
                 // A hardware ID is a REG_MULTI_SZ, so the decoded string holds every ID separated
                 // by NUL characters; Contains searches across all of them.

@@ -1,8 +1,8 @@
 /*
  * Stand-in for setupapi.dll, the Windows device tree. The devices come from the text file named
  * by SETUPAPI_DEVICES, read once in a process and kept in memory: one device a line, its class
- * GUID, its hardware ID and its state (running, stopped, disabled or problem). A line that does
- * not read so is passed over. Each function sets errno, which Mono hands on as the last error.
+ * GUID, its hardware ID and its state (running, stopped, disabled, problem, or absent for a devnode
+ * of a device that is not plugged in). A line that does not read so is passed over. Each function sets errno, which Mono hands on as the last error.
  */
 #include <errno.h>
 #include <stdint.h>
@@ -21,8 +21,8 @@ typedef struct {
     uint32_t cbSize, InstallFunction, StateChange, Scope, HwProfile;
 } SP_PROPCHANGE_PARAMS;
 
-enum { RUNNING, STOPPED, DISABLED, PROBLEM };
-static const char *states[] = { "running", "stopped", "disabled", "problem" };
+enum { RUNNING, STOPPED, DISABLED, PROBLEM, ABSENT };
+static const char *states[] = { "running", "stopped", "disabled", "problem", "absent" };
 
 static struct {
     uint8_t guid[16];
@@ -52,33 +52,38 @@ __attribute__((constructor)) static void load(void)
         memcpy(g, &d1, 4);
         memcpy(g + 4, &d2, 2);
         memcpy(g + 6, &d3, 2);
-        for (devs[count].state = 0; devs[count].state < 4; devs[count].state++)
+        for (devs[count].state = 0; devs[count].state < 5; devs[count].state++)
             if (strcmp(state, states[devs[count].state]) == 0)
                 break;
-        if (devs[count].state < 4)
+        if (devs[count].state < 5)
             count++;
     }
     fclose(f);
 }
 
-/* A device-info set holds every device of the table. */
+/* A device-info set holds its size and the table index of each device; with DIGCF_PRESENT (2) it
+ * leaves out the absent ones. */
 void *SetupDiGetClassDevsW(const uint8_t *ClassGuid, const uint16_t *Enumerator, void *parent, uint32_t flags)
 {
-    int *set = malloc(sizeof *set);
-    *set = count;
+    int *set = malloc((count + 1) * sizeof *set), i;
+    set[0] = 0;
+    for (i = 0; i < count; i++)
+        if (!(flags & 2) || devs[i].state != ABSENT)
+            set[++set[0]] = i;
     errno = 0;
     return set;
 }
 
 int SetupDiEnumDeviceInfo(void *deviceInfoSet, uint32_t memberIndex, SP_DEVINFO_DATA *deviceInfoData)
 {
-    if (memberIndex >= (uint32_t)*(int *)deviceInfoSet) {
+    int *set = deviceInfoSet;
+    if (memberIndex >= (uint32_t)set[0]) {
         errno = 259; /* ERROR_NO_MORE_ITEMS */
         return 0;
     }
     deviceInfoData->cbSize = sizeof *deviceInfoData;
-    memcpy(deviceInfoData->classGuid, devs[memberIndex].guid, 16);
-    deviceInfoData->devInst = memberIndex + 1;
+    memcpy(deviceInfoData->classGuid, devs[set[memberIndex + 1]].guid, 16);
+    deviceInfoData->devInst = set[memberIndex + 1] + 1;
     deviceInfoData->reserved = 0;
     errno = 0;
     return 1;
@@ -117,6 +122,8 @@ int SetupDiGetDeviceRegistryPropertyW(void *DeviceInfoSet, SP_DEVINFO_DATA *Devi
 int CM_Get_DevNode_Status(int32_t *pulStatus, int32_t *pulProblemNumber, uint32_t dnDevInst, int32_t ulFlags)
 {
     int state = devs[dnDevInst - 1].state;
+    if (state == ABSENT)
+        return 13; /* CR_NO_SUCH_DEVINST */
     *pulStatus = state == RUNNING ? 0x8 : state == STOPPED ? 0 : 0x400; /* DN_STARTED, DN_HAS_PROBLEM */
     *pulProblemNumber = state == DISABLED ? 22 : state == PROBLEM ? 10 : 0;
     errno = 0;
@@ -131,11 +138,13 @@ int SetupDiSetClassInstallParams(void *deviceInfoSet, SP_DEVINFO_DATA *deviceInf
     return 1;
 }
 
-/* StateChange 1 enables the device, 2 disables it. */
+/* StateChange 1 enables the device, 2 disables it; an absent one stays absent. */
 int SetupDiChangeState(void *deviceInfoSet, SP_DEVINFO_DATA *deviceInfoData)
 {
     int i = deviceInfoData->devInst - 1;
-    if (devs[i].params.StateChange == 1)
+    if (devs[i].state == ABSENT)
+        ;
+    else if (devs[i].params.StateChange == 1)
         devs[i].state = RUNNING;
     else if (devs[i].params.StateChange == 2)
         devs[i].state = DISABLED;

@@ -10,12 +10,16 @@ trap 'rm -rf "$tmp"' EXIT
 pass=0
 fail=0
 
+# The first line is the devnode of an unplugged device that shares its ID with the second.
 cat > "$tmp/devices.txt" <<'T'
+36fc9e60-c465-11cf-8056-444553540000 USB\VID_1A86&PID_7523 absent
 36fc9e60-c465-11cf-8056-444553540000 USB\VID_1A86&PID_7523 problem
 e0cbf06c-cd8b-4647-bb8a-263b43f0f974 USB\VID_8087&PID_0A2A disabled
 4d36e972-e325-11ce-bfc1-08002be10318 PCI\VEN_8086&DEV_24FD stopped
 36fc9e60-c465-11cf-8056-444553540000 USB\VID_046D&PID_C52B running
 T
+# An imaging device whose hardware ID is longer than the 512-byte property buffer
+printf '6bdd1fc6-810f-11d0-bec7-08002be2092f USB\\VID_0C45&PID_6366&%0233d stopped\n' 0 >> "$tmp/devices.txt"
 
 # ini NAME: a fresh folder NAME holding devcheck.exe and the oem.ini read from stdin
 ini() {
@@ -87,6 +91,29 @@ setupapi: USB\VID_046D&PID_C52B disabled
 setupapi: USB\VID_046D&PID_C52B running
 audio: mute 1 -> 1
 exit 0' 1
+
+# A failed lookup skips its section with exit code 1 but the mute is put back and the rest run:
+# Check=0 on a device not in the table, and a status check that meets the long hardware ID.
+ini fail <<'T'
+[dev0]
+Timing=1
+ID=USB\VID_FFFF&PID_FFFF
+Type=0
+Check=0
+[dev1]
+Timing=1
+ID=USB\VID_0C45&PID_6366
+Type=4
+[dev2]
+Timing=1
+ID=PCI\VEN_8086&DEV_24FD
+Type=2
+T
+run fail 'audio: mute 0 -> 1
+audio: mute 1 -> 0
+setupapi: PCI\VEN_8086&DEV_24FD disabled
+setupapi: PCI\VEN_8086&DEV_24FD running
+exit 1' 1
 
 # Skipped before any device is touched: an ID written as null, left out or too short to split,
 # a Type outside 0..4, and any argument count but one.

@@ -2,7 +2,8 @@
  * Stand-in for setupapi.dll, the Windows device tree. The devices come from the text file named
  * by SETUPAPI_DEVICES, read once in a process and kept in memory: one device a line, its class
  * GUID, its hardware ID and its state (running, stopped, disabled, problem, or absent for a devnode
- * of a device that is not plugged in). A line that does not read so is passed over. Each function sets errno, which Mono hands on as the last error.
+ * of a device that is not plugged in). A line that does not read so is passed over. Each function
+ * sets errno, which Mono hands on as the last error.
  */
 #include <errno.h>
 #include <stdint.h>
@@ -142,12 +143,12 @@ int SetupDiSetClassInstallParams(void *deviceInfoSet, SP_DEVINFO_DATA *deviceInf
 int SetupDiChangeState(void *deviceInfoSet, SP_DEVINFO_DATA *deviceInfoData)
 {
     int i = deviceInfoData->devInst - 1;
-    if (devs[i].state == ABSENT)
-        ;
-    else if (devs[i].params.StateChange == 1)
-        devs[i].state = RUNNING;
-    else if (devs[i].params.StateChange == 2)
-        devs[i].state = DISABLED;
+    if (devs[i].state != ABSENT) {
+        if (devs[i].params.StateChange == 1)
+            devs[i].state = RUNNING;
+        else if (devs[i].params.StateChange == 2)
+            devs[i].state = DISABLED;
+    }
     fprintf(stderr, "setupapi: %s %s\n", devs[i].id, states[devs[i].state]);
     errno = 0;
     return 1;
